@@ -199,6 +199,7 @@ namespace xmllint
                 {
                     try
                     {
+                        settings.CheckOptions();
                         // Check we have something to work with
                         if (files.Count == 0)
                             throw new Exception("No XML files specified.");

@@ -298,6 +298,7 @@ namespace xmllint
         public XmlReaderEx Reader(String inputFileName)
         {
             XmlReaderSettings readerSettings = new XmlReaderSettings();
+            readerSettings.XmlResolver = new XmlUrlResolver();
 
             // Because you may want to do a flat file validate against a passed in schema
             // we don't take take the XML prolog which requires both the Doctype and schemalocation
@@ -306,6 +307,7 @@ namespace xmllint
             if(schemaFileName.Length > 0)
             {
                 XmlSchemaSet schemas = new XmlSchemaSet();
+                schemas.XmlResolver = new XmlUrlResolver();
                 schemas.Add(null, schemaFileName);
 
                 readerSettings.ValidationType = ValidationType.Schema;
