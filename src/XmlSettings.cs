@@ -336,7 +336,7 @@ namespace xmllint
             // If we have an output file use it as target
             if (outputFileName != null)
             {
-                writer = XmlWriter.Create(new FileStream(outputFileName, FileMode.Create), settings);
+                writer = XmlWriter.Create(outputFileName, settings);
             }
             else
             {
@@ -355,7 +355,7 @@ namespace xmllint
                     {
                         throw new Exception("Unable to make backup copy of file.\n" + ex.Message);
                     }
-                    writer = XmlWriter.Create(new FileStream(inputFileName, FileMode.Create), settings);
+                    writer = XmlWriter.Create(inputFileName, settings);
                 }
                 else
                 {
