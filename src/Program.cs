@@ -50,7 +50,7 @@ namespace xmllint
                                     "the same file.\n"  +
                 "    --indent size  Size defines the indent size (default value is two spaces).\n" +
                 "    --output file  Define file path to save the result of parsing. Default is " +   
-                                    "stdout.\n".ToLower() +
+                                    "stdout.\n" +
                 "    --nodecl       Write out a file without the XML declaration.\n"  +
                 "    --tabs option  Determines is tabs are used instead of spaces for indentation " +
                                     "(default is spaces). The \n                   following options can be provided:\n" +
