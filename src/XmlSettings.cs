@@ -287,8 +287,8 @@ namespace xmllint
             if (node.ChildNodes.Count > 0)
             {
                 Console.WriteLine(node.Name);
-                foreach (XmlNode actual in node.ChildNodes)
-                    Console.WriteLine(String.Format("   {0}: {1}", actual.Name, actual.InnerText));
+                foreach (XmlNode child in node.ChildNodes)
+                    Console.WriteLine(String.Format("   {0}: {1}", child.Name, child.InnerText));
             }
             else
                 Console.WriteLine(String.Format("{0}: {1}", node.Name, node.InnerText));
